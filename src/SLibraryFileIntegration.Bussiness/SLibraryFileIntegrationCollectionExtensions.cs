@@ -2,21 +2,16 @@ using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
 using GALREVAN.BaseService.Entities;
 using GALREVAN.FileManagementService.Business;
-using GALREVAN.FileManagementService.Business.StorageProviders;
-using GALREVAN.FileManagementService.Business.Validations;
+using GALREVAN.FileManagementService.Business.ModelFactories.Metadata;
 using GALREVAN.FileManagementService.Entities;
-using GALREVAN.FileManagementService.Entities.AdvanceTreeSetting;
-using GALREVAN.FileManagementService.Entities.PropertySetting;
+using GALREVAN.Framework.Logging;
 using GALREVAN.IndexedBaseCategory.Business;
 using GALREVAN.Metadata.Business;
-using GALREVAN.Metadata.Business.Metadata.Saver;
-using GALREVAN.Metadata.Business.Metadata.Saver.PropertySaver;
-using GALREVAN.Metadata.Business.Metadata.Saver.Validation;
-using GALREVAN.Metadata.Entities;
 using GALREVAN.NewsMng.Business;
 using GALREVAN.OrderService.Business;
 using GALREVAN.SearchService.Business;
 using GALREVAN.SearchService.Common;
+using GALREVAN.SLibrary.Business.IndexedFileServices;
 using GALREVAN.SLibrary.Business.ModelFactories;
 using GALREVAN.SLibrary.Business.SearchServices;
 using GALREVAN.SLibrary.Business.SearchServices.Node;
@@ -47,9 +42,13 @@ namespace GALREVAN.SLibrary.Business
 
             services.AddScoped<INodeAfterSavedInterceptor, Interceptors.LibraryLoggingAfterNodeSavedInterceptor>();
             services.AddScoped<INodeAfterSavedInterceptor, Interceptors.UpdateVariantAfterChangeFilenetRecordInterceptor>();
+            services.AddScoped<INodeAfterDeletedInterceptor, Interceptors.LibraryLoggingAfterNodeDeletedInterceptor>();
+            services.AddScoped<ILoggingBeforeExportExcelNodeInterceptor, Interceptors.LibraryLoggingBeforeExportExcelInterceptor>();
             services
                 .AddScoped<IOrderGroupAfterSavedInterceptor, Order.Interceptors.ChangeStatusDkcbAfterSaveOrder>();
-            services.AddScoped<INodeService, DbIndexNodeExtendService>();
+            services.AddScoped<INodeService, DbIndexNodeExtendService>()
+                .AddScoped<INodeMngIndexer, NodeMngIndexer>()
+                .AddScoped<IMetadataFactory, LibraryMetadataFactory>();
 
             services.AddScoped<ISearchObjectGetterService<OrderGroup>, Index.OrderGetterService>()
                 .AddScoped<ISearchDocumentBuilder<OrderGroup>, DefaultSearchDocumentBuilder<OrderGroup>>()

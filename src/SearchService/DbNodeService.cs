@@ -1,15 +1,10 @@
 using Elasticsearch.Net;
 using Nest;
 using GALREVAN.Framework.Business;
-using GALREVAN.Framework.Business.Exceptions;
 using GALREVAN.Framework.Common.Extensions;
-using GALREVAN.Framework.Hangfire.Business;
-using GALREVAN.Framework.Logging.Business;
 using GALREVAN.FileManagementService.Business;
 using GALREVAN.FileManagementService.Business.ModelFactories.Metadata;
-using GALREVAN.FileManagementService.Business.Nodes.Interceptors;
 using GALREVAN.FileManagementService.Business.Permissions;
-using GALREVAN.FileManagementService.Business.StorageProviders;
 using GALREVAN.FileManagementService.Entities;
 using GALREVAN.FileManagementService.Models;
 using GALREVAN.Framework.Common;
@@ -55,7 +50,9 @@ namespace GALREVAN.SLibrary.Business
         {
             var result = await base.SaveAsync(applicationId, nodeEntity, getAncestors, createNewWorkContentVersion, actor);
 
-            AutoMapperUtils.AutoMap<NodeFullResponseModel, NodeEntity>(result);
+            var savedNode = AutoMapperUtils.AutoMap<NodeFullResponseModel, NodeEntity>(result);
+
+            await _nodeMngIndexer.IndexNodes(applicationId, new[] { savedNode });
 
             return result;
         }
@@ -66,7 +63,9 @@ namespace GALREVAN.SLibrary.Business
 
             var nodeResults = result.ToList();
 
-            AutoMapperUtils.AutoMap<NodeFullResponseModel, NodeEntity>(nodeResults);
+            var nodeEntities = AutoMapperUtils.AutoMap<NodeFullResponseModel, NodeEntity>(nodeResults);
+
+            await _nodeMngIndexer.IndexNodes(applicationId, nodeEntities);
 
             return nodeResults;
         }

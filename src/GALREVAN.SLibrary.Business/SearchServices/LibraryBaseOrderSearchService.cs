@@ -3,7 +3,6 @@ using Microsoft.Extensions.Logging;
 using Nest;
 using Newtonsoft.Json;
 using GALREVAN.Framework.Business;
-using GALREVAN.Framework.Business.Hangfire;
 using GALREVAN.Framework.Common;
 using GALREVAN.Framework.Common.Extensions;
 using GALREVAN.Framework.ElasticSearch.Configs;
@@ -13,11 +12,9 @@ using GALREVAN.Metadata.Models.Query;
 using GALREVAN.OrderService.Business;
 using GALREVAN.OrderService.Entities.Enums;
 using GALREVAN.SearchService.Business;
-using GALREVAN.SearchService.Business.Core;
 using GALREVAN.SearchService.Common;
 using GALREVAN.SearchService.Entities;
 using GALREVAN.SLibrary.Business.Model;
-using GALREVAN.SLibrary.Common.Enum;
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -25,7 +22,7 @@ using System.Threading.Tasks;
 
 namespace GALREVAN.SLibrary.Business.SearchServices
 {
-    public class LibraryBaseOrderSearchService : ESSearchService, ILibraryBaseOrderSearchService
+    public class LibraryBaseOrderSearchService : ESSearchService, Order.ILibraryBaseOrderSearchService
     {
         private readonly IElasticSearchSettingResolver _searchSettingResolver;
         private readonly OrderService.Business.IOrderService _orderService;
@@ -71,7 +68,7 @@ namespace GALREVAN.SLibrary.Business.SearchServices
             };
             elasticClient.RequestResponseSerializer.SerializeToString(searchRequest);
 
-            return await elasticClient.GetPagedAsync(searchRequest, query);
+            return await elasticClient.GetPagedAsync<SearchDocumentResponseModel>(searchRequest, query);
         }
 
         public virtual async Task<Pagination<OrderGroup>> FilterAsync(Guid applicationId, LibraryBaseOrderQueryModel query)

@@ -1,3 +1,4 @@
+using Elasticsearch.Net;
 using Hangfire.Server;
 using Microsoft.Extensions.Logging;
 using Nest;
@@ -7,17 +8,11 @@ using GALREVAN.Framework.Common.Extensions;
 using GALREVAN.Framework.Entities;
 using GALREVAN.Framework.Entities.Metadata;
 using GALREVAN.Framework.ElasticSearch.Configs;
-using GALREVAN.Framework.ElasticSearch.Exceptions;
-using GALREVAN.LibraryFileIntegration.Business.TXTC_DATA_LINK_LOG;
-using GALREVAN.LibraryFileIntegration.Business;
 using GALREVAN.OrderService.Business;
 using GALREVAN.OrderService.Entities.Enums;
 using GALREVAN.SearchService.Business;
-using GALREVAN.SearchService.Business.Core;
 using GALREVAN.SearchService.Common;
 using GALREVAN.SearchService.Entities;
-using GALREVAN.SearchService.Entities.Const;
-using GALREVAN.SearchService.Entities.Interfaces;
 using GALREVAN.SLibrary.Common;
 using GALREVAN.SLibrary.Business.Model;
 using GALREVAN.Metadata.Models;
@@ -30,7 +25,6 @@ using System.Net.Http.Headers;
 using System.Security.Cryptography;
 using System.Text.Json;
 using System.Threading.Tasks;
-using static GALREVAN.SearchService.Business.Core.SearchService<GALREVAN.SearchService.Entities.SearchDocumentResponseModel>;
 using GALREVAN.Framework.Business;
 
 
@@ -84,7 +78,7 @@ namespace GALREVAN.SLibrary.Business.SearchServices.Order
 
             var json = client.RequestResponseSerializer.SerializeToString(searchRequest);
 
-            return await client.GetPagedAsync(searchRequest, query);
+            return await client.GetPagedAsync<SearchDocumentResponseModel>(searchRequest, query);
         }
         public virtual async Task<Pagination<OrderGroup>> FilterAsync(Guid applicationId, LibraryBaseOrderQueryModel query)
         {

@@ -8,7 +8,6 @@ using GALREVAN.Framework.Business;
 using GALREVAN.Framework.Common;
 using GALREVAN.Framework.Entities.Metadata;
 using GALREVAN.Framework.Entities.Metadata.Enums;
-using GALREVAN.Framework.Models.Metadata;
 using GALREVAN.SLibrary.Common;
 using System;
 using System.Collections.Generic;

@@ -3,20 +3,15 @@ using Nest;
 using Newtonsoft.Json;
 using GALREVAN.Framework.Common;
 using GALREVAN.Framework.Common.Extensions;
-using GALREVAN.Framework.Common.Helpers;
 using GALREVAN.Framework.Entities.Metadata;
-using GALREVAN.Framework.Entities.Models;
 using GALREVAN.Framework.Business;
 using GALREVAN.OrderService.Business;
 using GALREVAN.OrderService.Entities.Enums;
 using GALREVAN.SearchService.Business;
-using GALREVAN.SearchService.Business.Core;
 using GALREVAN.SearchService.Common;
 using GALREVAN.SearchService.Entities;
-using GALREVAN.SLibrary.Business.Models;
 using GALREVAN.SLibrary.Business.Model;
 using GALREVAN.SLibrary.Common;
-using GALREVAN.SLibrary.Entities.Enums;
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -24,7 +19,7 @@ using System.Threading.Tasks;
 
 namespace GALREVAN.SLibrary.Business.SearchServices
 {
-    public class LibraryLineItemSearchService : ESSearchService, ILibraryLineItemSearchService
+    public class LibraryLineItemSearchService : ESSearchService, Order.ILibraryLineItemSearchService
     {
         private readonly IElasticSearchSettingResolver _searchSettingResolver;
         private readonly IOrderLineItemService _orderLineItemService;
@@ -77,7 +72,7 @@ namespace GALREVAN.SLibrary.Business.SearchServices
             };
             client.RequestResponseSerializer.SerializeToString(request);
             // Execute search and return paginated result
-            return await client.GetPagedAsync(request, query);
+            return await client.GetPagedAsync<SearchDocumentResponseModel>(request, query);
         }
 
 

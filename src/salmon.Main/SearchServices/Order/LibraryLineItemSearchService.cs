@@ -1,3 +1,4 @@
+using Elasticsearch.Net;
 using Nest;
 using GALREVAN.Framework.Business;
 using GALREVAN.Framework.Common;
@@ -8,7 +9,6 @@ using GALREVAN.Metadata.Models.Query;
 using GALREVAN.OrderService.Business;
 using GALREVAN.OrderService.Entities.Enums;
 using GALREVAN.SearchService.Business;
-using GALREVAN.SearchService.Business.Core;
 using GALREVAN.SearchService.Common;
 using GALREVAN.SearchService.Entities;
 using GALREVAN.SLibrary.Business.Model;

@@ -1,14 +1,10 @@
 using Nest;
 using GALREVAN.Framework.Entities.Metadata;
-using GALREVAN.Framework.Entities.Models.DTO;
 using GALREVAN.Framework.Entities.Interfaces;
 using GALREVAN.FileManagementService.Business.SearchServices;
 using GALREVAN.FileManagementService.Entities;
-using GALREVAN.FileManagementService.Entities.Models.DTO;
-using GALREVAN.FileManagementService.Entities.Models.Requests.Node;
 using GALREVAN.SearchService.Business;
 using GALREVAN.SearchService.Entities;
-using GALREVAN.SearchService.Entities.Models.Request;
 using GALREVAN.SLibrary.Business.Helpers;
 using System.Globalization;
 

@@ -5,7 +5,6 @@ using GALREVAN.Framework.Entities.Interfaces;
 using GALREVAN.Framework.Entities.Metadata;
 using GALREVAN.OrderService.Business;
 using GALREVAN.OrderService.Entities;
-using GALREVAN.OrderService.Entities.Interfaces;
 using GALREVAN.SearchService.Business;
 using GALREVAN.SearchService.Entities;
 using GALREVAN.SLibrary.Business.Helpers;

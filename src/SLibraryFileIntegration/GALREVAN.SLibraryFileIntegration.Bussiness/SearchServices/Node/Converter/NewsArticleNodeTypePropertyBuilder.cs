@@ -27,7 +27,7 @@ namespace GALREVAN.SLibrary.Business.SearchServices.Node.Converter
         }
         public string SupportedType => "news-article";
 
-        public override async Task BuildAdditionProperties(SearchDocumentResponseModel doc, NodeEntity item)
+        public async Task BuildAdditionProperties(SearchDocumentResponseModel doc, NodeEntity item)
         {
             var itemPropeties = ((NodeEntity)item).MetadataObj;
             await base.BuildAdditionProperties(doc, item);
