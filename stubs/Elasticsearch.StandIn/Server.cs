@@ -371,10 +371,10 @@ namespace Elasticsearch.StandIn
                 {
                     var (field, value) = Single(body);
                     var text = value is JObject o ? (string)o["query"] : (string)value;
-                    return TextScore(source, new[] { field }, text, boost);
+                    return TextScore(source, new[] { field }, text, value is JObject m && (string)m["operator"] == "and", boost);
                 }
                 case "multi_match":
-                    return TextScore(source, body["fields"]?.Select(f => (string)f) ?? new[] { "*" }, (string)body["query"], boost);
+                    return TextScore(source, body["fields"]?.Select(f => (string)f) ?? new[] { "*" }, (string)body["query"], (string)body["operator"] == "and", boost);
                 default:
                     throw new NotSupportedException($"query [{clause.Name}] is not supported by the stand-in");
             }
@@ -383,8 +383,8 @@ namespace Elasticsearch.StandIn
         private static IEnumerable<JToken> Clauses(JToken token)
             => token == null ? Enumerable.Empty<JToken>() : token is JArray array ? array : new[] { token };
 
-        /// <summary>Best field: its boost times the query words it holds.</summary>
-        private static Result TextScore(JObject source, IEnumerable<string> fields, string text, double boost)
+        /// <summary>Best field: its boost times the query words it holds (all of them with the "and" operator).</summary>
+        private static Result TextScore(JObject source, IEnumerable<string> fields, string text, bool allWords, double boost)
         {
             var words = Words(text).Distinct().ToList();
             double best = 0;
@@ -394,6 +394,7 @@ namespace Elasticsearch.StandIn
                 var fieldBoost = parts.Length > 1 ? double.Parse(parts[1], CultureInfo.InvariantCulture) : 1.0;
                 var fieldWords = Values(source, parts[0]).SelectMany(v => Words(Text(v))).ToHashSet();
                 var matched = words.Count(fieldWords.Contains);
+                if (allWords && matched < words.Count) matched = 0;
                 best = Math.Max(best, matched * fieldBoost);
             }
             return new Result(best > 0, best * boost);

@@ -121,13 +121,13 @@ namespace GALREVAN.SearchService.Common.Helper
             return sorts;
         }
 
-        /// <summary>Every text must match one of the fields.</summary>
+        /// <summary>Every text must match one of the fields with all its words.</summary>
         public virtual QueryContainer BuildListTextSearchQuery(IEnumerable<string> textSearches, string[] fields, double boost)
         {
             QueryContainer query = new QueryContainer();
             foreach (var text in textSearches.Where(x => !string.IsNullOrWhiteSpace(x)))
             {
-                query &= new MultiMatchQuery { Query = text, Fields = fields, Boost = boost };
+                query &= new MultiMatchQuery { Query = text, Fields = fields, Operator = Operator.And, Boost = boost };
             }
             return query;
         }
