@@ -37,6 +37,13 @@ namespace GALREVAN.SLibrary.Tests
 
         public static T Get<T>(this IServiceScope scope) => scope.ServiceProvider.GetRequiredService<T>();
 
+        /// <summary>Waits until Hangfire has no job enqueued or processing.</summary>
+        public static Task WaitForJobs() => WaitFor(() =>
+        {
+            var monitoring = Hangfire.JobStorage.Current.GetMonitoringApi();
+            return Task.FromResult(monitoring.EnqueuedCount("default") + monitoring.ProcessingCount());
+        }, pending => pending == 0);
+
         public static async Task<T> WaitFor<T>(Func<Task<T>> read, Func<T, bool> done)
         {
             var until = DateTime.UtcNow.AddSeconds(20);
