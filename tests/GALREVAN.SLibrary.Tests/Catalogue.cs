@@ -24,6 +24,7 @@ namespace GALREVAN.SLibrary.Tests
                 Field("245a", title), Field("245b", "cơ bản và nâng cao"), Field("100a", "Nguyễn Văn An"),
                 Field("082a", "005.13"), Field("082b", "NG-L"), Field("260a", "Hà Nội"), Field("260b", "Giáo dục"),
                 Field("260c", "2024"), Field("520a", "Giáo trình lập trình"), Field("041a", "vie"), Field("650a", "Tin học"),
+                Field("653", "C#"), Field("910d", "20/11/2026"),
             },
             MetadataObj = new List<MetaField>
             {

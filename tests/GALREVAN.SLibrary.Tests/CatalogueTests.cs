@@ -14,6 +14,30 @@ namespace GALREVAN.SLibrary.Tests
     public class CatalogueTests
     {
         [Fact]
+        public async Task Saved_records_and_copies_are_indexed_with_the_library_properties()
+        {
+            using var scope = TestHost.Provider.CreateScope();
+            var (appId, actor) = TestHost.NewApplication();
+            var (record, first, _) = await Catalogue.SaveRecordWithCopies(scope.Get<INodeService>(), appId, actor);
+            var search = scope.Get<ISearchService>();
+
+            var recordDoc = (await search.FilterSearchDocumentAsync(appId, new FileSearchQueryModel { Id = record.Id })).Content.Single();
+            var copyDoc = (await search.FilterSearchDocumentAsync(appId, new FileSearchQueryModel { Id = first.Id })).Content.Single();
+
+            var props = recordDoc.AdditionProperties;
+            Assert.Equal(("Nguyễn Văn An", "Tin học,C#", "005.13", "2024", "Hà Nội,Giáo dục,2024"), (props["TacGia"], props["TuKhoa"], props["PhanLoai"], props["NamXuatBan"], props["NhaXuatBan"]));
+            Assert.Equal((Catalogue.ArchiveType.ToString(), "Mua", "false", "filenet-record"), (props["ArchiveTypeId"], props["ArchiveTypeName"], props["Is_Digitized"], props["Type"]));
+            Assert.Equal(new DateTime(2026, 11, 20), DateTime.Parse((string)recordDoc.Metadata["910d"]));
+            Assert.False(props.ContainsKey("DangKyCaBiet"));
+            Assert.Equal((first.Code, "Kho A", "Sách", record.Id.ToString()), (copyDoc.AdditionProperties["DangKyCaBiet"], copyDoc.AdditionProperties["KhoTaiLieu"], copyDoc.AdditionProperties["ArchiveTypeId"], copyDoc.AdditionProperties["ParentId"]));
+            Assert.False(copyDoc.AdditionProperties.ContainsKey("Is_Digitized"));
+            Assert.Equal("2026-11-15T00:00:00.0000000", copyDoc.Metadata["952d"]);
+
+            await scope.Get<INodeService>().DeleteAsync(appId, "variant", first.Id, actor);
+            Assert.Empty((await search.FilterSearchDocumentAsync(appId, new FileSearchQueryModel { Id = first.Id })).Content);
+        }
+
+        [Fact]
         public async Task A_saved_record_is_found_with_its_catalogue_fields()
         {
             using var scope = TestHost.Provider.CreateScope();
