@@ -306,7 +306,7 @@ namespace GALREVAN.Framework.BackgroundProcesses.ImportExport
     public static class ExcelHepler
     {
         public static string GetFieldValue(List<Entities.Metadata.MetadataValue> values, string fieldName)
-            => values?.FirstOrDefault(x => x.FieldName == fieldName)?.FieldValues;
+            => Entities.Metadata.MetadataValueExtensions.GetFieldValue(values, fieldName);
     }
 }
 

@@ -2,7 +2,6 @@
 // GALREVAN.ProjectManagement.*), which are not to be had.
 using System.Collections.Concurrent;
 using System.Net;
-using System.Text.RegularExpressions;
 
 namespace GALREVAN.NewsMng.Business
 {
@@ -31,7 +30,7 @@ namespace GALREVAN.NewsMng.Business.Helpers
     public static class NewsHelper
     {
         public static string StripHtml(string input)
-            => string.IsNullOrEmpty(input) ? input : WebUtility.HtmlDecode(Regex.Replace(input, "<.*?>", string.Empty)).Trim();
+            => string.IsNullOrEmpty(input) ? input : WebUtility.HtmlDecode(Framework.Common.Utils.StripHTML(input)).Trim();
     }
 }
 
