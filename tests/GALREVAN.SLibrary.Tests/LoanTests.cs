@@ -145,6 +145,10 @@ namespace GALREVAN.SLibrary.Tests
 
             Assert.Null(await scope.Get<ILibraryBaseOrderSearchService>().FilterSearchDocumentAsync(unknown, new LibraryBaseOrderQueryModel { ApplicationId = unknown }));
             Assert.Null(await scope.Get<ILibraryLineItemSearchService>().FilterSearchDocumentAsync(unknown, new LibraryLineItemQueryModel { ApplicationId = unknown }));
+            Assert.Empty((await scope.Get<ILibraryBaseOrderSearchService>().FilterAsync(unknown, new LibraryBaseOrderQueryModel { ApplicationId = unknown })).Content);
+            Assert.Empty((await scope.Get<ILibraryLineItemSearchService>().FilterAsync(unknown, new LibraryLineItemQueryModel { ApplicationId = unknown })).Content);
+            Assert.Empty((await ActivatorUtilities.CreateInstance<Business.SearchServices.LibraryBaseOrderSearchService>(scope.ServiceProvider).FilterAsync(unknown, new LibraryBaseOrderQueryModel { ApplicationId = unknown })).Content);
+            Assert.Empty((await ActivatorUtilities.CreateInstance<Business.SearchServices.LibraryLineItemSearchService>(scope.ServiceProvider).FilterAsync(unknown, new LibraryLineItemQueryModel { ApplicationId = unknown })).Content);
         }
     }
 }

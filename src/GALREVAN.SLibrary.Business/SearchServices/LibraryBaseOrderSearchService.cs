@@ -73,7 +73,7 @@ namespace GALREVAN.SLibrary.Business.SearchServices
 
         public virtual async Task<Pagination<OrderGroup>> FilterAsync(Guid applicationId, LibraryBaseOrderQueryModel query)
         {
-            var links = await FilterSearchDocumentAsync(applicationId, query);
+            var links = await FilterSearchDocumentAsync(applicationId, query) ?? new Pagination<SearchDocumentResponseModel>(new List<SearchDocumentResponseModel>(), 0, 0, 0);
 
             var docs = links.Content;
 

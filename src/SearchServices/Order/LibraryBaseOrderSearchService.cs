@@ -82,7 +82,7 @@ namespace GALREVAN.SLibrary.Business.SearchServices.Order
         }
         public virtual async Task<Pagination<OrderGroup>> FilterAsync(Guid applicationId, LibraryBaseOrderQueryModel query)
         {
-            var searchDocuments = await FilterSearchDocumentAsync(applicationId, query);
+            var searchDocuments = await FilterSearchDocumentAsync(applicationId, query) ?? new Pagination<SearchDocumentResponseModel>(new List<SearchDocumentResponseModel>(), 0, 0, 0);
             var items = searchDocuments.Content;
             var sortExpression = BuildSortExpression(query);
             return new Pagination<OrderGroup>(ConvertSearchDocumentToOrderGroup(items.AsQueryable().ApplySorting(sortExpression).ToList()), searchDocuments.TotalRecords, searchDocuments.CurrentPage, searchDocuments.PageSize);

@@ -80,7 +80,7 @@ namespace GALREVAN.SLibrary.Business.SearchServices
         public virtual async Task<Pagination<OrderLineItem>> FilterAsync(Guid applicationId, LibraryLineItemQueryModel query)
         {
             // Tìm kiếm tài liệu trong Elasticsearch
-            var searchDocResult = await FilterSearchDocumentAsync(applicationId, query);
+            var searchDocResult = await FilterSearchDocumentAsync(applicationId, query) ?? new Pagination<SearchDocumentResponseModel>(new List<SearchDocumentResponseModel>(), 0, 0, 0);
 
             // Lấy danh sách tài liệu từ kết quả tìm kiếm
             var searchDocuments = searchDocResult.Content;

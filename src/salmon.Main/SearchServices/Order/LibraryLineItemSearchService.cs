@@ -77,7 +77,7 @@ namespace GALREVAN.SLibrary.Business.SearchServices.Order
         {
             #region Search item
 
-            var searchDocs = await FilterSearchDocumentAsync(applicationId, query);
+            var searchDocs = await FilterSearchDocumentAsync(applicationId, query) ?? new Pagination<SearchDocumentResponseModel>(new List<SearchDocumentResponseModel>(), 0, 0, 0);
             var pagedSearchDocs = searchDocs.Content;
 
             #endregion
