@@ -150,5 +150,27 @@ namespace GALREVAN.SLibrary.Tests
             Assert.Empty((await ActivatorUtilities.CreateInstance<Business.SearchServices.LibraryBaseOrderSearchService>(scope.ServiceProvider).FilterAsync(unknown, new LibraryBaseOrderQueryModel { ApplicationId = unknown })).Content);
             Assert.Empty((await ActivatorUtilities.CreateInstance<Business.SearchServices.LibraryLineItemSearchService>(scope.ServiceProvider).FilterAsync(unknown, new LibraryLineItemQueryModel { ApplicationId = unknown })).Content);
         }
+
+        [Fact]
+        public void Metadata_keywords_are_read_from_a_list_of_fields()
+        {
+            using var scope = TestHost.Provider.CreateScope();
+            var metadata = new List<MetadataValue> { new() { FieldName = "SoThe", FieldValues = "TV-001" }, new() { FieldName = "KhoTaiLieu", FieldValues = "Kho A" } };
+
+            Assert.Equal(" TV-001 Kho A", ActivatorUtilities.CreateInstance<KeywordLineItemConverter>(scope.ServiceProvider).Keywords(metadata));
+            Assert.Equal(" TV-001 Kho A", ActivatorUtilities.CreateInstance<KeywordOrderConverter>(scope.ServiceProvider).Keywords(metadata));
+        }
+
+        private class KeywordLineItemConverter : Business.SearchServices.Order.Converter.LibraryLineItemSearchDocumentConverter
+        {
+            public KeywordLineItemConverter(ISearchDocumentBuilder<OrderLineItem> builder, ISearchObjectGetterService<OrderLineItem> getter, IOrderLineItemFactory factory) : base(builder, getter, factory) { }
+            public string Keywords(object metadata) => GetKeywordFromMetadata(metadata);
+        }
+
+        private class KeywordOrderConverter : Business.SearchServices.Order.Converter.LibraryOrderSearchDocumentConverter
+        {
+            public KeywordOrderConverter(ISearchDocumentBuilder<OrderGroup> builder, ISearchObjectGetterService<OrderGroup> getter) : base(builder, getter) { }
+            public string Keywords(object metadata) => GetKeywordFromMetadata(metadata);
+        }
     }
 }

@@ -168,8 +168,8 @@ namespace GALREVAN.SLibrary.Business.SearchServices.Order.Converter
             try
             {
                 var strKeyWords = string.Empty;
-                dynamic metadataContent = JsonSerializer.Deserialize<dynamic>(JsonSerializer.Serialize(metadataObjectContent));
-                foreach (JsonElement obj in metadataContent)
+                dynamic metadataContent = JsonSerializer.Deserialize<dynamic>(JsonSerializer.Serialize(metadataObjectContent, new JsonSerializerOptions(JsonSerializerDefaults.Web)));
+                foreach (JsonElement obj in metadataContent.EnumerateArray())
                 {
                     try
                     {
