@@ -39,9 +39,9 @@ namespace GALREVAN.SLibrary.Business.ModelFactories
                 }
             }
             var ddc = searchDocument.Metadata.Where(x => x.Key == "082a" || x.Key == "082b").ToDictionary(x => x.Key, x => x.Value?.ToString() ?? string.Empty);
-            var ddc082a = ddc.TryGetValue("082a", out var x1);
-            var ddc082b = ddc.TryGetValue("082b", out var x2);
-            string ddcValue = ddc082a && ddc082b && !string.IsNullOrEmpty(x1) && !string.IsNullOrEmpty(x2) ? (x1 + "/" + x2) : string.Empty;
+            var ddc082a = ddc.TryGetValue("082a", out var classNumber);
+            var ddc082b = ddc.TryGetValue("082b", out var itemNumber);
+            string ddcValue = ddc082a && ddc082b && !string.IsNullOrEmpty(classNumber) && !string.IsNullOrEmpty(itemNumber) ? (classNumber + "/" + itemNumber) : string.Empty;
 
             document.DDC = ddcValue;
 

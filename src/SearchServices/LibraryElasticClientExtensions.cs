@@ -8,7 +8,7 @@ using GALREVAN.SearchService.Entities;
 
 namespace GALREVAN.SLibrary.Business.SearchServices
 {
-    public static class LibraryElasticClientExtensions3
+    public static class LibraryElasticClientExtensions
     {
         public static async Task<IEnumerable<T>> GetListAsync<T>(this ElasticClient esClient, ISearchRequest searchRequest, PaginationRequest model)
             where T : class

@@ -89,7 +89,7 @@ namespace GALREVAN.SLibrary.Business.SearchServices
             var sortExpression = BuildSortExpression(query);
 
             // Chuyển đổi tài liệu tìm kiếm thành định dạng LineItem và áp dụng sắp xếp
-            var lineItems = ConvertSearchDocumentTLineItem(
+            var lineItems = ConvertSearchDocumentToLineItem(
                 searchDocuments.AsQueryable().ApplySorting(sortExpression).ToList()
             );
 
@@ -103,14 +103,14 @@ namespace GALREVAN.SLibrary.Business.SearchServices
             return result;
         }
 
-        public static List<OrderLineItem> ConvertSearchDocumentTLineItem(List<SearchDocumentResponseModel> searchDocuments)
+        public static List<OrderLineItem> ConvertSearchDocumentToLineItem(List<SearchDocumentResponseModel> searchDocuments)
         {
             if (searchDocuments == null || searchDocuments.Count == 0)
                 return new List<OrderLineItem>();
-            return searchDocuments.Select(ConvertSearchDocumentTLineItem).ToList();
+            return searchDocuments.Select(ConvertSearchDocumentToLineItem).ToList();
         }
 
-        public static OrderLineItem ConvertSearchDocumentTLineItem(SearchDocumentResponseModel searchDocument)
+        public static OrderLineItem ConvertSearchDocumentToLineItem(SearchDocumentResponseModel searchDocument)
         {
             if (searchDocument == null) return null;
 

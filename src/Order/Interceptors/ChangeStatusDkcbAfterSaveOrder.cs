@@ -48,7 +48,7 @@ namespace GALREVAN.SLibrary.Business.Order.Interceptors
             var appId = actor.ApplicationId;
             var orderGroup = await _orderGroupFactory.MapperOrder(order);
             var orderItems = orderGroup.OrderForms.SelectMany(x => x.LineItems);
-            var pacthUpdate = new List<NodeEntity>();
+            var patchUpdate = new List<NodeEntity>();
             try
             {
                 foreach (var orderItem in orderItems)
@@ -74,7 +74,7 @@ namespace GALREVAN.SLibrary.Business.Order.Interceptors
                         node.MetadataObj.SetMetaFieldValue("9520", "false", "Ngừng lưu thông",
                             MetafieldTypeEnum.Select_option);
 
-                        pacthUpdate.Add(node);
+                        patchUpdate.Add(node);
                     }
                     else
                     {
@@ -96,11 +96,11 @@ namespace GALREVAN.SLibrary.Business.Order.Interceptors
                             "Xếp giá/ Sẵn sàng cho mượn",
                             MetafieldTypeEnum.Select_option);
 
-                        pacthUpdate.Add(node);
+                        patchUpdate.Add(node);
                     }
 
                 }
-                await _nodeService.PatchUpdateInfoAsync(appId, pacthUpdate, actor);
+                await _nodeService.PatchUpdateInfoAsync(appId, patchUpdate, actor);
             }
 
             catch (Exception e)

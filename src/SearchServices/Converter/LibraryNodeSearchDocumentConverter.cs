@@ -270,10 +270,10 @@ namespace GALREVAN.SLibrary.Business.SearchServices.Converter
         /// <summary>
         /// Nối các giá trị của metafield phân tách nhau bởi dấu ,
         /// </summary>
-        string? JoinFieldValues(NodeEntity entity, string fileName)
+        string? JoinFieldValues(NodeEntity entity, string fieldName)
         {
             var metadataValue = string.Empty;
-            string[]? values = entity?.MetadataContentObj?.Where(x => x.FieldName.Contains(fileName) && !string.IsNullOrEmpty(x.FieldValues))
+            string[]? values = entity?.MetadataContentObj?.Where(x => x.FieldName.Contains(fieldName) && !string.IsNullOrEmpty(x.FieldValues))
                 .Select(x=>x.FieldValues.Trim()).ToArray();
             if (values != null && values.Any())
             {

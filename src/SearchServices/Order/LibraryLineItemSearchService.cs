@@ -88,23 +88,23 @@ namespace GALREVAN.SLibrary.Business.SearchServices.Order
             #endregion
 
             return new Pagination<OrderLineItem>(
-                ConvertSearchDocumentTLineItem(pagedSearchDocs.AsQueryable().ApplySorting(sort).ToList()),
+                ConvertSearchDocumentToLineItem(pagedSearchDocs.AsQueryable().ApplySorting(sort).ToList()),
                 searchDocs.TotalRecords, searchDocs.CurrentPage, searchDocs.PageSize);
         }
 
         #region Convert search document to application model
 
-        public static List<OrderLineItem> ConvertSearchDocumentTLineItem(List<SearchDocumentResponseModel> searchDocuments)
+        public static List<OrderLineItem> ConvertSearchDocumentToLineItem(List<SearchDocumentResponseModel> searchDocuments)
         {
             if (searchDocuments == null || searchDocuments.Count == 0)
             {
                 return new List<OrderLineItem>();
             }
 
-            return searchDocuments.Select(ConvertSearchDocumentTLineItem).ToList();
+            return searchDocuments.Select(ConvertSearchDocumentToLineItem).ToList();
         }
 
-        public static OrderLineItem ConvertSearchDocumentTLineItem(SearchDocumentResponseModel searchDocument)
+        public static OrderLineItem ConvertSearchDocumentToLineItem(SearchDocumentResponseModel searchDocument)
         {
             if (searchDocument == null)
             {

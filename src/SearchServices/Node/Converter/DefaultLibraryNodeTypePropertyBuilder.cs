@@ -54,11 +54,11 @@ namespace GALREVAN.SLibrary.Business.SearchServices.Node.Converter
             }
 
             key = "TacGia";
-            var filedValues = entity.MetadataContentObj?.Where(x => (x.FieldName.Contains("100") || x.FieldName.Contains("110") || x.FieldName.Contains("700a") || x.FieldName.Contains("245c")) && !string.IsNullOrEmpty(x.FieldValues))
+            var values = entity.MetadataContentObj?.Where(x => (x.FieldName.Contains("100") || x.FieldName.Contains("110") || x.FieldName.Contains("700a") || x.FieldName.Contains("245c")) && !string.IsNullOrEmpty(x.FieldValues))
                                             .Select(x => x.FieldValues);
-            if (filedValues != null && filedValues.Any())
+            if (values != null && values.Any())
             {
-                fieldValues = String.Join(',', filedValues);
+                fieldValues = String.Join(',', values);
             }
             if (!string.IsNullOrEmpty(fieldValues))
             {
@@ -75,11 +75,11 @@ namespace GALREVAN.SLibrary.Business.SearchServices.Node.Converter
             }
 
             key = "TuKhoa";
-            filedValues = entity.MetadataContentObj?.Where(x => (x.FieldName.Contains("650a") || x.FieldName.Contains("651a") || x.FieldName.Contains("655a")) && !string.IsNullOrEmpty(x.FieldValues))
+            values = entity.MetadataContentObj?.Where(x => (x.FieldName.Contains("650a") || x.FieldName.Contains("651a") || x.FieldName.Contains("655a")) && !string.IsNullOrEmpty(x.FieldValues))
                                             .Select(x => x.FieldValues);
-            if (filedValues != null && filedValues.Any())
+            if (values != null && values.Any())
             {
-                fieldValues = String.Join(',', filedValues);
+                fieldValues = String.Join(',', values);
             }
             fieldValues = String.Join(',', new[] { fieldValues, JoinFieldValues(entity, "653") }.Where(x => !string.IsNullOrEmpty(x)));
             if (!string.IsNullOrEmpty(fieldValues))
@@ -244,13 +244,13 @@ namespace GALREVAN.SLibrary.Business.SearchServices.Node.Converter
             return GetFieldSelectionProperties(metadataValues, fieldName, "Code");
         }
 
-        private string JoinFieldValues(NodeEntity entity, string fileName)
+        private string JoinFieldValues(NodeEntity entity, string fieldName)
         {
             string fieldValues = string.Empty;
-            var filedValues = entity?.MetadataContentObj?.Where(x => x.FieldName.Contains(fileName) && !string.IsNullOrEmpty(x.FieldValues)).Select(x => x.FieldValues.Trim()).ToArray();
-            if (filedValues != null && filedValues.Any())
+            var values = entity?.MetadataContentObj?.Where(x => x.FieldName.Contains(fieldName) && !string.IsNullOrEmpty(x.FieldValues)).Select(x => x.FieldValues.Trim()).ToArray();
+            if (values != null && values.Any())
             {
-                fieldValues = string.Join(',', filedValues);
+                fieldValues = string.Join(',', values);
             }
             return fieldValues;
         }

@@ -28,11 +28,11 @@ namespace GALREVAN.SLibrary.Business.SearchServices.Node.Converter
 
         public async Task BuildAdditionProperties(SearchDocumentResponseModel doc, NodeEntity item)
         {
-            var itemPropeties = item.MetadataObj;
+            var itemProperties = item.MetadataObj;
 
             await base.BuildAdditionProperties(doc, item);
 
-            itemPropeties.TryGetMetaFieldValue("SortOrder", out var sortOrder);
+            itemProperties.TryGetMetaFieldValue("SortOrder", out var sortOrder);
             TryAddProps(doc.AdditionProperties, "SortOrder", item.SortOrder);
 
             TryAddProps(doc.AdditionProperties, "StatusObj", ((int)item.StatusObj).ToString());
@@ -42,18 +42,18 @@ namespace GALREVAN.SLibrary.Business.SearchServices.Node.Converter
             TryAddProps(doc.AdditionProperties, "Code", item.Code);
             TryAddProps(doc.AdditionProperties, "Name", item.Name);
 
-            itemPropeties.TryGetMetaFieldValue("DisplayName", out var displayName);
+            itemProperties.TryGetMetaFieldValue("DisplayName", out var displayName);
             TryAddProps(doc.AdditionProperties, "DisplayName", displayName);
 
-            itemPropeties.TryGetMetaFieldValue("Detail", out var value);
+            itemProperties.TryGetMetaFieldValue("Detail", out var value);
             TryAddProps(doc.AdditionProperties, "Detail", value);
 
 
             TryAddProps(doc.AdditionProperties, "Description", item.Description);
-            itemPropeties.TryGetMetaFieldValue("IsActive", out var isActive);
+            itemProperties.TryGetMetaFieldValue("IsActive", out var isActive);
             TryAddProps(doc.AdditionProperties, "IsActive", isActive);
 
-            itemPropeties.TryGetMetaFieldValue("Order", out var @order);
+            itemProperties.TryGetMetaFieldValue("Order", out var @order);
             TryAddProps(doc.AdditionProperties, "Order", item.SortOrder);
             TryAddProps(doc.AdditionProperties, "IsSearchable", item.IsSearchable);
 

@@ -23,7 +23,7 @@ namespace GALREVAN.SLibrary.Business.SearchServices.Node.Converter
 
         protected override async Task BuildAdditionProperties(SearchDocumentResponseModel doc, NodeEntity item)
         {
-            var itemPropeties = item.MetadataObj;
+            var itemProperties = item.MetadataObj;
 
             await base.BuildAdditionProperties(doc, item); 
             
@@ -47,15 +47,15 @@ namespace GALREVAN.SLibrary.Business.SearchServices.Node.Converter
             TryAddProps(doc.AdditionProperties, "CompleteCode", item.CompleteCode);
             TryAddProps(doc.AdditionProperties, "CompleteName", item.CompleteName);
 
-            itemPropeties.TryGetMetaFieldValue("SeoTitle", out var seoTitle);
+            itemProperties.TryGetMetaFieldValue("SeoTitle", out var seoTitle);
             TryAddProps(doc.AdditionProperties, "SeoTitle", seoTitle);
 
             TryAddProps(doc.AdditionProperties, "SeoUri", item.Code);
 
-            itemPropeties.TryGetMetaFieldValue("SeoDescription", out var seoDescription);
+            itemProperties.TryGetMetaFieldValue("SeoDescription", out var seoDescription);
             TryAddProps(doc.AdditionProperties, "SeoDescription", seoDescription);
 
-            itemPropeties.TryGetMetaFieldValue("SeoKeywords", out var seoKeywords);
+            itemProperties.TryGetMetaFieldValue("SeoKeywords", out var seoKeywords);
             TryAddProps(doc.AdditionProperties, "SeoKeywords", seoKeywords);
 
             TryAddProps(doc.AdditionProperties, "IsPublish", item.IsPublish);
@@ -64,19 +64,19 @@ namespace GALREVAN.SLibrary.Business.SearchServices.Node.Converter
             TryAddProps(doc.AdditionProperties, "PublishOnDate", item.PublishOnDate);
             TryAddProps(doc.AdditionProperties, "PublishEndDate", item.PublishEndDate);
 
-            itemPropeties.TryGetMetaFieldValue("PageContentId", out var pageContentId);
+            itemProperties.TryGetMetaFieldValue("PageContentId", out var pageContentId);
             TryAddProps(doc.AdditionProperties, "PageContentId", pageContentId);
 
-            itemPropeties.TryGetMetaFieldValue("PageContentCode", out var pageContentCode);
+            itemProperties.TryGetMetaFieldValue("PageContentCode", out var pageContentCode);
             TryAddProps(doc.AdditionProperties, "PageContentCode", pageContentCode);
 
-            itemPropeties.TryGetMetaFieldValue("PageContentName", out var pageContentName);
+            itemProperties.TryGetMetaFieldValue("PageContentName", out var pageContentName);
             TryAddProps(doc.AdditionProperties, "PageContentName", pageContentName);
 
-            itemPropeties.TryGetMetaFieldValue("PageContentUri", out var pageContentUrl);
+            itemProperties.TryGetMetaFieldValue("PageContentUri", out var pageContentUrl);
             TryAddProps(doc.AdditionProperties, "PageContentUri", pageContentUrl);
 
-            itemPropeties.TryGetMetaFieldValue("Order", out var order);
+            itemProperties.TryGetMetaFieldValue("Order", out var order);
             TryAddProps(doc.AdditionProperties, "Order", item.SortOrder);  TryAddProps(doc.AdditionProperties, "Type", item.Type);
             doc.OwnerId = item.CreatedByUserId.HasValue ? item.CreatedByUserId.GetValueOrDefault().ToString() : null;
         }

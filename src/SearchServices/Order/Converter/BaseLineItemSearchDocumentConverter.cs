@@ -38,20 +38,20 @@ namespace GALREVAN.SLibrary.Business.SearchServices.Order.Converter
 
             var returnItem = (T)Activator.CreateInstance(typeof(T));
 
-            if (returnItem is IIdEntity itemwithId)
+            if (returnItem is IIdEntity itemWithId)
             {
                 try
                 {
-                    itemwithId.Id = Guid.Parse(document.Id);
+                    itemWithId.Id = Guid.Parse(document.Id);
                 }
                 catch { }
             }
 
-            if (returnItem is IApplicationEntity itemwithApp)
+            if (returnItem is IApplicationEntity itemWithApp)
             {
                 try
                 {
-                    itemwithApp.ApplicationId = Guid.Parse(document.ApplicationId);
+                    itemWithApp.ApplicationId = Guid.Parse(document.ApplicationId);
                 }
                 catch { }
             }
@@ -71,14 +71,14 @@ namespace GALREVAN.SLibrary.Business.SearchServices.Order.Converter
 
         protected virtual async Task AddDocumentInfo(SearchDocumentResponseModel document, T item)
         {
-            if (item is IIdEntity itemwithId)
+            if (item is IIdEntity itemWithId)
             {
-                document.Id = itemwithId.Id.ToString();
+                document.Id = itemWithId.Id.ToString();
             }
 
-            if (item is IApplicationEntity itemwithApp)
+            if (item is IApplicationEntity itemWithApp)
             {
-                document.ApplicationId = itemwithApp.ApplicationId.ToString();
+                document.ApplicationId = itemWithApp.ApplicationId.ToString();
             }
 
             await Task.Delay(0);

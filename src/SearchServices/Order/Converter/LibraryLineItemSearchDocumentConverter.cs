@@ -39,9 +39,9 @@ namespace GALREVAN.SLibrary.Business.SearchServices.Order.Converter
 
             doc.OriginalType = typeof(OrderLineItem).Name;
 
-            if (item is IApplicationEntity entity1)
+            if (item is IApplicationEntity applicationEntity)
             {
-                doc.ApplicationId = entity1.ApplicationId.ToString();
+                doc.ApplicationId = applicationEntity.ApplicationId.ToString();
             }
 
             doc.ObjectGetterService = typeof(OrderLineItem).FullName;
@@ -77,20 +77,20 @@ namespace GALREVAN.SLibrary.Business.SearchServices.Order.Converter
 
             var item = Activator.CreateInstance(addressType) as OrderLineItem;
 
-            if (item is IIdEntity item1)
+            if (item is IIdEntity itemWithId)
             {
                 try
                 {
-                    item1.Id = Guid.Parse(document.Id);
+                    itemWithId.Id = Guid.Parse(document.Id);
                 }
                 catch { }
             }
 
-            if (item is IApplicationEntity item2)
+            if (item is IApplicationEntity itemWithApp)
             {
                 try
                 {
-                    item2.ApplicationId = Guid.Parse(document.ApplicationId);
+                    itemWithApp.ApplicationId = Guid.Parse(document.ApplicationId);
                 }
                 catch { }
             }

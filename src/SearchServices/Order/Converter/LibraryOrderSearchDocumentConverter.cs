@@ -38,9 +38,9 @@ namespace GALREVAN.SLibrary.Business.SearchServices.Order.Converter
 
             doc.OriginalType = typeof(OrderGroup).Name;
 
-            if (item is IApplicationEntity entity1)
+            if (item is IApplicationEntity applicationEntity)
             {
-                doc.ApplicationId = entity1.ApplicationId.ToString();
+                doc.ApplicationId = applicationEntity.ApplicationId.ToString();
             }
 
             if (!string.IsNullOrWhiteSpace(item.Type))
@@ -85,20 +85,20 @@ namespace GALREVAN.SLibrary.Business.SearchServices.Order.Converter
 
             var item = Activator.CreateInstance(addressType) as OrderGroup;
 
-            if (item is IIdEntity item1)
+            if (item is IIdEntity itemWithId)
             {
                 try
                 {
-                    item1.Id = Guid.Parse(document.Id);
+                    itemWithId.Id = Guid.Parse(document.Id);
                 }
                 catch { }
             }
 
-            if (item is IApplicationEntity item2)
+            if (item is IApplicationEntity itemWithApp)
             {
                 try
                 {
-                    item2.ApplicationId = Guid.Parse(document.ApplicationId);
+                    itemWithApp.ApplicationId = Guid.Parse(document.ApplicationId);
                 }
                 catch { }
             }
