@@ -35,9 +35,9 @@ namespace GALREVAN.SLibrary.Business
 
         public async Task<ExtraPaginationResponse<LibraryFilenetRecordSearchDocument>> FilterAsync(Guid appId, FileSearchQueryModel searchDocumentQueryModel)
         {
-            var query = await _searchService.FilterSearchDocumentAsync(appId, searchDocumentQueryModel);
+            var result = await _searchService.FilterSearchDocumentAsync(appId, searchDocumentQueryModel);
 
-            return _filenetRecordBaseModelFactory.Create(query);
+            return _filenetRecordBaseModelFactory.Create(result);
         }
 
         public async Task<LibraryFilenetRecordSearchDocument> FindAsync(Guid applicationId, Guid id)

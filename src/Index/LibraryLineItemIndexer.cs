@@ -14,13 +14,13 @@ namespace GALREVAN.SLibrary.Business.Index
     public class LibraryLineItemIndexer : ISearchObjectService<OrderLineItem>
     {
         private readonly ISearchService _searchService;
-        private readonly ISearchDocumentConverter<OrderLineItem> _libraryOrderSearch;
+        private readonly ISearchDocumentConverter<OrderLineItem> _searchDocumentConverter;
         private readonly ILogger _logger;
 
-        public LibraryLineItemIndexer(ISearchService searchService, ISearchDocumentConverter<OrderLineItem> searchObjectService, Serilog.ILogger logger)
+        public LibraryLineItemIndexer(ISearchService searchService, ISearchDocumentConverter<OrderLineItem> searchDocumentConverter, Serilog.ILogger logger)
         {
             _searchService = searchService;
-            _libraryOrderSearch = searchObjectService;
+            _searchDocumentConverter = searchDocumentConverter;
             _logger = logger;
         }
 
@@ -57,11 +57,11 @@ namespace GALREVAN.SLibrary.Business.Index
 
         public virtual async Task<string> IndexAsync(Guid applicationId, OrderLineItem item)
         {
-            SearchDocumentResponseModel searchResult = await _libraryOrderSearch.ConvertFromObject(item);
-            if (searchResult == null)
+            SearchDocumentResponseModel document = await _searchDocumentConverter.ConvertFromObject(item);
+            if (document == null)
                 return string.Empty;
 
-            var indexResult = await _searchService.IndexAsync(new List<SearchDocumentResponseModel> { searchResult });
+            var indexResult = await _searchService.IndexAsync(new List<SearchDocumentResponseModel> { document });
             return indexResult?.FirstOrDefault();
         }
 
@@ -74,7 +74,7 @@ namespace GALREVAN.SLibrary.Business.Index
 
             foreach (var item in items)
             {
-                docs.Add(await _libraryOrderSearch.ConvertFromObject(item));
+                docs.Add(await _searchDocumentConverter.ConvertFromObject(item));
             }
 
             docs = docs.Where(x => x is not null).ToList();

@@ -8,13 +8,13 @@ namespace GALREVAN.SLibrary.Business.Index
     public class LibraryOrderIndexer : ISearchObjectService<OrderGroup>
     {
         private readonly ISearchService _searchService;
-        private readonly ISearchDocumentConverter<OrderGroup> _librarySearchDocumentConverter;
+        private readonly ISearchDocumentConverter<OrderGroup> _searchDocumentConverter;
         private readonly ILogger _logger;
 
         public LibraryOrderIndexer(ISearchService searchService, ISearchDocumentConverter<OrderGroup> searchDocumentConverter, ILogger logger)
         {
             _searchService = searchService;
-            _librarySearchDocumentConverter = searchDocumentConverter;
+            _searchDocumentConverter = searchDocumentConverter;
             _logger = logger;
         }
 
@@ -44,7 +44,7 @@ namespace GALREVAN.SLibrary.Business.Index
             var docs = new List<GALREVAN.SearchService.Entities.SearchDocumentResponseModel>();
             foreach (var item in items)
             {
-                docs.Add(await _librarySearchDocumentConverter.ConvertFromObject(item));
+                docs.Add(await _searchDocumentConverter.ConvertFromObject(item));
             }
 
             foreach (var batch in docs.Where(x => x is not null).Chunk(50))

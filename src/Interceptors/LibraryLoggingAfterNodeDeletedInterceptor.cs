@@ -15,15 +15,15 @@ namespace GALREVAN.SLibrary.Business.Interceptors
 
         protected override string BuildLoggingMsg(NodeEntity deletedNode)
         {
-            var logger = new StringBuilder();
+            var builder = new StringBuilder();
             string loggingMsg = $"DeleteNode[{deletedNode.Name}]";
             if (deletedNode.Type == "filenet-record")
             {
                 loggingMsg = $"Xóa biên mục:[{deletedNode.Name}]";
             }
 
-            logger.AppendLine(loggingMsg);
-            return logger.ToString();
+            builder.AppendLine(loggingMsg);
+            return builder.ToString();
         }
     }
 }

@@ -14,15 +14,15 @@ namespace GALREVAN.SLibrary.Business.Interceptors
 
         protected override string BuildLoggingMsg(NodeEntity oldEntity, NodeEntity newEntity)
         {
-            var logger = new StringBuilder();
+            var builder = new StringBuilder();
             string loggingMsg = oldEntity == null ? $"CreateNode[{newEntity.Name}]" : $"ModifyNode[{newEntity.Name}]";
             if (newEntity.Type == "filenet-record")
             {
                 loggingMsg = oldEntity == null ? $"Thêm mới biên mục: [{newEntity.Name}]" : $"Sửa biên mục: [{newEntity.Name}]";
             }
 
-            logger.Append(loggingMsg);
-            return logger.ToString();
+            builder.Append(loggingMsg);
+            return builder.ToString();
         }
     }
 }

@@ -73,15 +73,15 @@ namespace GALREVAN.SLibrary.Business.SearchServices
 
         public virtual async Task<Pagination<OrderGroup>> FilterAsync(Guid applicationId, LibraryBaseOrderQueryModel query)
         {
-            var links = await FilterSearchDocumentAsync(applicationId, query) ?? new Pagination<SearchDocumentResponseModel>(new List<SearchDocumentResponseModel>(), 0, 0, 0);
+            var searchResult = await FilterSearchDocumentAsync(applicationId, query) ?? new Pagination<SearchDocumentResponseModel>(new List<SearchDocumentResponseModel>(), 0, 0, 0);
 
-            var docs = links.Content;
+            var docs = searchResult.Content;
 
             var sortExpression = BuildSortExpression(query);
 
             var sortedDocs = docs.AsQueryable().ApplySorting(sortExpression).ToList();
 
-            return new Pagination<OrderGroup>(ConvertSearchDocumentToOrderGroup(sortedDocs), links.TotalRecords, links.CurrentPage, links.PageSize);
+            return new Pagination<OrderGroup>(ConvertSearchDocumentToOrderGroup(sortedDocs), searchResult.TotalRecords, searchResult.CurrentPage, searchResult.PageSize);
         }
 
         public static List<OrderGroup> ConvertSearchDocumentToOrderGroup(List<SearchDocumentResponseModel> searchDocuments)
@@ -98,7 +98,7 @@ namespace GALREVAN.SLibrary.Business.SearchServices
             {
                 return null;
             }
-            var metaJson = JsonConvert.DeserializeObject<List<MetadataValue>>(searchDocument.Metadata["MetadataContentJson"].ToString());
+            var metadataValues = JsonConvert.DeserializeObject<List<MetadataValue>>(searchDocument.Metadata["MetadataContentJson"].ToString());
             var model = new OrderGroup()
             {
                 Id = Guid.Parse(searchDocument.Id),
@@ -106,9 +106,9 @@ namespace GALREVAN.SLibrary.Business.SearchServices
                 Name = searchDocument.Title
             };
 
-            if (metaJson != null && metaJson.Any())
+            if (metadataValues != null && metadataValues.Any())
             {
-                model.MetadataContentObjs = metaJson;
+                model.MetadataContentObjs = metadataValues;
             }
 
             if (searchDocument.AdditionProperties.TryGetValue("Type", out var typeObj))
@@ -136,7 +136,7 @@ namespace GALREVAN.SLibrary.Business.SearchServices
                     model.CustomTermEndDate = customTermEndDateValue;
                 }
             }
-            var addressLine = new OrderAddress()
+            var address = new OrderAddress()
             {
                 OrderId = Guid.Parse(searchDocument.Id),
                 MetadataContentObjs = new List<MetadataValue>()
@@ -144,23 +144,23 @@ namespace GALREVAN.SLibrary.Business.SearchServices
 
             if (searchDocument.AdditionProperties.TryGetValue("AddressLine1", out var addressLine1))
             {
-                addressLine.Line1 = addressLine1.ToString();
+                address.Line1 = addressLine1.ToString();
             }
             if (searchDocument.AdditionProperties.TryGetValue("AddressLine2", out var addressLine2))
             {
-                addressLine.Line2 = addressLine2.ToString();
+                address.Line2 = addressLine2.ToString();
             }
             if (searchDocument.AdditionProperties.TryGetValue("SoThe", out var soThe))
             {
                 var soTheValue = soThe.ToString();
-                addressLine.MetadataContentObjs.SetMetadataValue(
+                address.MetadataContentObjs.SetMetadataValue(
                     "SoThe",
                     soTheValue,
                     soTheValue,
                     MetafieldTypeEnum.Text
                 );
             }
-            model.AddressEntities = new List<OrderAddress> { addressLine };
+            model.AddressEntities = new List<OrderAddress> { address };
 
             if (searchDocument.AdditionProperties.TryGetValue("CreatedByUserId", out var createdByUserIdObj))
             {

@@ -73,9 +73,9 @@ namespace GALREVAN.SLibrary.Business.SearchServices.Order.Converter
                     return foundItem;
             }
 
-            var addressType = typeof(OrderLineItem);
+            var itemType = typeof(OrderLineItem);
 
-            var item = Activator.CreateInstance(addressType) as OrderLineItem;
+            var item = Activator.CreateInstance(itemType) as OrderLineItem;
 
             if (item is IIdEntity itemWithId)
             {

@@ -81,9 +81,9 @@ namespace GALREVAN.SLibrary.Business.SearchServices.Order.Converter
                     return foundItem;
             }
 
-            var addressType = typeof(OrderGroup);
+            var itemType = typeof(OrderGroup);
 
-            var item = Activator.CreateInstance(addressType) as OrderGroup;
+            var item = Activator.CreateInstance(itemType) as OrderGroup;
 
             if (item is IIdEntity itemWithId)
             {
