@@ -43,7 +43,7 @@ namespace GALREVAN.SLibrary.Business.Index
         {
             try
             {
-                var deleteResult = await _searchService.DeleteManyAsync(applicationId.ToString(), documentIds);
+                var deleteResult = await _searchService.DeleteManyAsync(applicationId, documentIds);
                 if (deleteResult == null)
                     throw new Exception($"Cannot delete index {documentIds}");
             }

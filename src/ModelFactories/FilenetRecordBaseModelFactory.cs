@@ -96,7 +96,7 @@ namespace GALREVAN.SLibrary.Business.ModelFactories
                 }
             }
 
-            document.ImageUrl = searchDocument.ImageUrl ?? null;
+            document.ImageUrl = searchDocument.ImageUrl;
             var metadata = JObject.Parse(JsonConvert.SerializeObject(searchDocument.Metadata, Formatting.Indented))["MetadataContentObj"]?.ToObject<List<MetaField>>() ?? new List<MetaField>();
 
             document.PublicationInformation = string.Empty;

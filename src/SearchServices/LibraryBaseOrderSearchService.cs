@@ -33,8 +33,7 @@ namespace GALREVAN.SLibrary.Business.SearchServices
             IElasticClientBuilder elasticClientBuilder,
             IEsQueryHelper esQueryHelper,
             ILogger<ESSearchService> logger,
-            GALREVAN.OrderService.Business.IOrderService orderService,
-            IEsQueryHelper esQueryHelper1
+            GALREVAN.OrderService.Business.IOrderService orderService
             ) : base(searchServiceSettingsResolver, elasticClientBuilder, esQueryHelper, logger)
         {
             _elasticClientBuilder = elasticClientBuilder;
@@ -45,8 +44,7 @@ namespace GALREVAN.SLibrary.Business.SearchServices
 
         public virtual async Task<Pagination<SearchDocumentResponseModel>> FilterSearchDocumentAsync(Guid applicationId, LibraryBaseOrderQueryModel query)
         {
-            var strAppId = query.ApplicationId.ToString();
-            var settings = _searchSettingResolver.GetSetting(strAppId);
+            var settings = _searchSettingResolver.GetSetting(query.ApplicationId.ToString());
             if (settings == null)
             {
                 return null;
@@ -66,7 +64,6 @@ namespace GALREVAN.SLibrary.Business.SearchServices
                 },
                 Sort = sorts
             };
-            elasticClient.RequestResponseSerializer.SerializeToString(searchRequest);
 
             return await elasticClient.GetPagedAsync<SearchDocumentResponseModel>(searchRequest, query);
         }

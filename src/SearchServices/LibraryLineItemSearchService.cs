@@ -59,7 +59,7 @@ namespace GALREVAN.SLibrary.Business.SearchServices
 
             // Build the search request
             var searchIndex = _elasticClientBuilder.BuildIndexName(setting, query.Type);
-            var request = new SearchRequest<SearchDocumentResponseModel>((Indices)searchIndex)
+            var request = new SearchRequest<SearchDocumentResponseModel>(searchIndex)
             {
                 Query = new BoolQuery
                 {
@@ -70,7 +70,6 @@ namespace GALREVAN.SLibrary.Business.SearchServices
                 },
                 Sort = sorts
             };
-            client.RequestResponseSerializer.SerializeToString(request);
             // Execute search and return paginated result
             return await client.GetPagedAsync<SearchDocumentResponseModel>(request, query);
         }

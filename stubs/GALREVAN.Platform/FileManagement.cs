@@ -27,8 +27,12 @@ namespace GALREVAN.FileManagementService.Entities
         public string ObjectCode { get; set; }
     }
 
-    public class NodeBase : IIdEntity, IApplicationEntity, ICodeEntity, IBaseEntity
+    public class NodeEntity : IIdEntity, IApplicationEntity, ICodeEntity, IBaseEntity
     {
+        public List<MetaField> MetadataObj { get; set; }
+        public List<MetaField> MetadataContentObj { get; set; }
+        /// <summary>The metadata content a node is given to carry, apart from its own <see cref="MetadataContentObj"/>.</summary>
+        public List<MetaField> MetadataContent { get; set; }
         public Guid Id { get; set; }
         public Guid ApplicationId { get; set; }
         public Guid? ParentId { get; set; }
@@ -61,14 +65,6 @@ namespace GALREVAN.FileManagementService.Entities
         public Guid? LastModifiedByUserId { get; set; }
         public DateTime? CreatedOnDate { get; set; }
         public DateTime? LastModifiedOnDate { get; set; }
-    }
-
-    public class NodeEntity : NodeBase
-    {
-        public List<MetaField> MetadataObj { get; set; }
-        public List<MetaField> MetadataContentObj { get; set; }
-        /// <summary>The metadata content a node is given to carry, apart from its own <see cref="MetadataContentObj"/>.</summary>
-        public List<MetaField> MetadataContent { get; set; }
     }
 
     public static class MetaFieldExtensions

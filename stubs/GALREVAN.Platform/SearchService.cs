@@ -16,7 +16,7 @@ using Nest;
 
 namespace GALREVAN.SearchService.Entities
 {
-    public class SearchDocumentRoot
+    public class SearchDocument
     {
         public string Id { get; set; }
         public string ApplicationId { get; set; }
@@ -34,8 +34,6 @@ namespace GALREVAN.SearchService.Entities
         public Dictionary<string, object> AdditionProperties { get; set; } = new();
         public Dictionary<string, object> Metadata { get; set; } = new();
     }
-
-    public class SearchDocument : SearchDocumentRoot { }
 
     public class SearchDocumentResponseModel : SearchDocument
     {

@@ -41,8 +41,7 @@ namespace GALREVAN.SLibrary.Business.SearchServices.Order
             IElasticClientBuilder elasticClientBuilder,
             IEsQueryHelper esQueryHelper,
             ILogger<ESSearchService> logger,
-            OrderService.Business.IOrderService orderService,
-            IEsQueryHelper esQueryHelper1) : base(searchServiceSettingsResolver, elasticClientBuilder, esQueryHelper, logger)
+            OrderService.Business.IOrderService orderService) : base(searchServiceSettingsResolver, elasticClientBuilder, esQueryHelper, logger)
         {
             _elasticClientBuilder = elasticClientBuilder;
             _searchSettingResolver = searchServiceSettingsResolver;
@@ -51,8 +50,7 @@ namespace GALREVAN.SLibrary.Business.SearchServices.Order
         }
         public virtual async Task<Pagination<SearchDocumentResponseModel>> FilterSearchDocumentAsync(Guid applicationId, LibraryBaseOrderQueryModel query)
         {
-            var url = query.ApplicationId.ToString();
-            var settings = _searchSettingResolver.GetSetting(url);
+            var settings = _searchSettingResolver.GetSetting(query.ApplicationId.ToString());
             if (settings == null)
             {
                 return null;
@@ -75,8 +73,6 @@ namespace GALREVAN.SLibrary.Business.SearchServices.Order
                 Query = boolQuery,
                 Sort = simpleSorts
             };
-
-            var json = client.RequestResponseSerializer.SerializeToString(searchRequest);
 
             return await client.GetPagedAsync<SearchDocumentResponseModel>(searchRequest, query);
         }

@@ -69,7 +69,6 @@ namespace GALREVAN.SLibrary.Business.SearchServices.Order
                 Query = boolQuery,
                 Sort = lstSort
             };
-            var queryString = client.RequestResponseSerializer.SerializeToString(searchRequest);
             return await client.GetPagedAsync<SearchDocumentResponseModel>(searchRequest, query);
         }
 

@@ -29,16 +29,16 @@ namespace GALREVAN.SLibrary.Business.SearchServices.Node.Converter
 
         public async Task BuildAdditionProperties(SearchDocumentResponseModel doc, NodeEntity item)
         {
-            var itemProperties = ((NodeEntity)item).MetadataObj;
+            var itemProperties = item.MetadataObj;
             await base.BuildAdditionProperties(doc, item);
-            var props = ((SearchDocumentRoot)doc).AdditionProperties;
+            var props = doc.AdditionProperties;
 
-            if (((NodeBase)item).ParentId.HasValue)
+            if (item.ParentId.HasValue)
             {
-                ((SearchDocumentRoot)doc).ParentIds = new List<string> { ((NodeBase)item).ParentId.ToString() };
+                doc.ParentIds = new List<string> { item.ParentId.ToString() };
             }
 
-            TryAddProps(props, "Title", !string.IsNullOrEmpty(((NodeBase)item).Name) ? NewsHelper.StripHtml(((NodeBase)item).Name) : string.Empty);
+            TryAddProps(props, "Title", !string.IsNullOrEmpty(item.Name) ? NewsHelper.StripHtml(item.Name) : string.Empty);
 
             itemProperties.TryGetMetaFieldValue("StorylineType", out string? storylineType);
             TryAddProps(props, "StorylineType", storylineType);
@@ -64,7 +64,7 @@ namespace GALREVAN.SLibrary.Business.SearchServices.Node.Converter
             itemProperties.TryGetMetaFieldValue("ImageTitleDescription", out string? imageTitleDescription);
             TryAddProps(props, "ImageTitleDescription", imageTitleDescription);
 
-            ((SearchDocumentRoot)doc).Content = ((NodeBase)item).Content;
+            doc.Content = item.Content;
 
             itemProperties.TryGetMetaFieldValue("ContentTypeObj", out string? contentTypeObj);
             TryAddProps(props, "ContentTypeObj", (ArticleContentType)Enum.Parse(typeof(ArticleContentType), contentTypeObj));
@@ -158,7 +158,7 @@ namespace GALREVAN.SLibrary.Business.SearchServices.Node.Converter
             itemProperties.TryGetMetaFieldValue("NumberOfMobileVisited", out string? numberOfMobileVisited);
             TryAddProps(props, "NumberOfMobileVisited", numberOfMobileVisited);
 
-            TryAddProps(props, "MainCategoryId", ((NodeBase)item).ParentId);
+            TryAddProps(props, "MainCategoryId", item.ParentId);
 
             itemProperties.TryGetMetaFieldValue("MainCategoryAlias", out string? mainCategoryAlias);
             TryAddProps(props, "MainCategoryAlias", mainCategoryAlias);
@@ -205,7 +205,7 @@ namespace GALREVAN.SLibrary.Business.SearchServices.Node.Converter
             TryAddProps(props, "IsShowImageTopInPortalView", Convert.ToBoolean(isShowImageTopInPortalView));
 
             itemProperties.TryGetMetaFieldValue("Status", out string? status);
-            TryAddProps(props, "Status", ((NodeBase)item).Status);
+            TryAddProps(props, "Status", item.Status);
 
             itemProperties.TryGetMetaFieldValue("PriorityObj", out string? priorityObj);
             TryAddProps(props, "PriorityObj", (PriorityEnums)Enum.Parse(typeof(PriorityEnums), priorityObj));
@@ -222,13 +222,13 @@ namespace GALREVAN.SLibrary.Business.SearchServices.Node.Converter
             itemProperties.TryGetMetaFieldValue("StatusObj", out string? statusObj);
             TryAddProps(props, "StatusObj", statusObj);
 
-            if (((NodeBase)item).LabelsObjs != null && ((NodeBase)item).LabelsObjs.Any())
+            if (item.LabelsObjs != null && item.LabelsObjs.Any())
             {
-                TryAddProps(props, "Labels", ((NodeBase)item).LabelsObjs.Select(x => x.ObjectCode).ToList());
+                TryAddProps(props, "Labels", item.LabelsObjs.Select(x => x.ObjectCode).ToList());
             }
 
-            await _articleCategoryRelationRepository.GetByArticleAsync(item.ApplicationId, ((NodeBase)item).Id);
-            TryAddProps(props, "RelatedRoleCode", ((NodeBase)item)?.RelatedRoleCode ?? string.Empty);
+            await _articleCategoryRelationRepository.GetByArticleAsync(item.ApplicationId, item.Id);
+            TryAddProps(props, "RelatedRoleCode", item?.RelatedRoleCode ?? string.Empty);
         }
 
         public async Task BuildMetadataContent(SearchDocumentResponseModel document, NodeEntity entity)

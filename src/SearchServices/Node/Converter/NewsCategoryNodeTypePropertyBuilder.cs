@@ -72,7 +72,7 @@ namespace GALREVAN.SLibrary.Business.SearchServices.Node.Converter
         {
             var metadata = new Dictionary<string, object>();
 
-            if (entity as IMetadataContentObjs is { MetadataContentObjs: { } } metadataContentEntity &&
+            if (entity is IMetadataContentObjs { MetadataContentObjs: { } } metadataContentEntity &&
                 metadataContentEntity.MetadataContentObjs.Any())
             {
                 foreach (var contentValue in metadataContentEntity.MetadataContentObjs)
@@ -81,7 +81,7 @@ namespace GALREVAN.SLibrary.Business.SearchServices.Node.Converter
                 }
             }
 
-            if (entity as IMetadataObjs is { MetadataObjs: { } } metadataEntity && metadataEntity.MetadataObjs.Any())
+            if (entity is IMetadataObjs { MetadataObjs: { } } metadataEntity && metadataEntity.MetadataObjs.Any())
             {
                 foreach (var metadataValue in metadataEntity.MetadataObjs)
                 {
@@ -91,11 +91,10 @@ namespace GALREVAN.SLibrary.Business.SearchServices.Node.Converter
 
             if (entity.MetadataContentObj != null && entity.MetadataContentObj.Count > 0)
             {
-                var TypeSysParam = entity.MetadataContentObj.FirstOrDefault(x => x.FieldName == "TypeSysParam");
-                if (TypeSysParam != null)
+                var typeSysParam = entity.MetadataContentObj.FirstOrDefault(x => x.FieldName == "TypeSysParam");
+                if (typeSysParam != null)
                 {
-                    var typeSysParamResult = TypeSysParam?.FieldValues ?? string.Empty; ;
-                    metadata.Add("TypeSysParam", typeSysParamResult.ToString());
+                    metadata.Add("TypeSysParam", typeSysParam.FieldValues ?? string.Empty);
                 }
             }
 

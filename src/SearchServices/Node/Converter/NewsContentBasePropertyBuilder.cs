@@ -32,13 +32,9 @@ namespace GALREVAN.SLibrary.Business.SearchServices.Node.Converter
                 doc.ParentIds = new List<string>() { item.ParentId.ToString() };
             }
             
-            var fieldName = string.Empty;
+            TryAddProps(doc.AdditionProperties, "IsSearchable", item.IsPublish);
 
-            fieldName = "IsSearchable";
-            TryAddProps(doc.AdditionProperties, fieldName, item.IsPublish);
-
-            fieldName = "IsDeleted";
-            TryAddProps(doc.AdditionProperties, fieldName, item.IsDeleted);
+            TryAddProps(doc.AdditionProperties, "IsDeleted", item.IsDeleted);
 
             TryAddProps(doc.AdditionProperties, "ImageUrl", item.ImageUrl);
             TryAddProps(doc.AdditionProperties, "ParentId", item.ParentId);
@@ -77,8 +73,9 @@ namespace GALREVAN.SLibrary.Business.SearchServices.Node.Converter
             TryAddProps(doc.AdditionProperties, "PageContentUri", pageContentUrl);
 
             itemProperties.TryGetMetaFieldValue("Order", out var order);
-            TryAddProps(doc.AdditionProperties, "Order", item.SortOrder);  TryAddProps(doc.AdditionProperties, "Type", item.Type);
-            doc.OwnerId = item.CreatedByUserId.HasValue ? item.CreatedByUserId.GetValueOrDefault().ToString() : null;
+            TryAddProps(doc.AdditionProperties, "Order", item.SortOrder);
+            TryAddProps(doc.AdditionProperties, "Type", item.Type);
+            doc.OwnerId = item.CreatedByUserId?.ToString();
         }
     }
 }

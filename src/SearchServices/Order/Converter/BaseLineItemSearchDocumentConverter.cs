@@ -125,9 +125,8 @@ namespace GALREVAN.SLibrary.Business.SearchServices.Order.Converter
 
             Dictionary<string, object?> data = new Dictionary<string, object?>();
 
-            if (item is IMetadataContentObjs)
+            if (item is IMetadataContentObjs metaObjectOriginal)
             {   // .MetadataContentObjs
-                var metaObjectOriginal = (IMetadataContentObjs)item;
                 if (metaObjectOriginal.MetadataContentObjs != null && metaObjectOriginal.MetadataContentObjs.Any())
                 {
                     // .IMetadataContentObjs
