@@ -61,7 +61,7 @@ namespace GALREVAN.SLibrary.Business
                 .AddScoped<ISearchObjectService<OrderLineItem>, Index.LibraryLineItemIndexer>()
                 ;
             services.AddScoped<SearchServices.Order.ILibraryBaseOrderSearchService, SearchServices.Order.LibraryBaseOrderSearchService>()
-                .AddScoped<GALREVAN.SLibrary.Business.SearchServices.Order.ILibraryLineItemSearchService, SearchServices.Order.LibraryLineItemSearchService>()
+                .AddScoped<SearchServices.Order.ILibraryLineItemSearchService, SearchServices.Order.LibraryLineItemSearchService>()
                 ;
 
             services.AddSingleton(Log.Logger);
