@@ -87,7 +87,7 @@ namespace GALREVAN.SLibrary.Business.SearchServices
             var response = await esClient.SearchAsync<T>(searchRequest);
             if (!response.IsValid)
             {
-                throw new Exception(response.OriginalException.Message, response.OriginalException);
+                throw new Exception(response.OriginalException?.Message ?? response.ServerError?.ToString(), response.OriginalException);
             }
 
             return response;

@@ -66,8 +66,9 @@ namespace GALREVAN.SLibrary.Tests
             var list = await client.GetListAsync<SearchDocumentResponseModel>(request, new PaginationRequest { CurrentPage = 1, PageSize = 2 });
 
             Assert.Equal(new[] { "book-0", "book-2" }, list.Select(x => x.Id));
-            await Assert.ThrowsAnyAsync<Exception>(() => client.GetListAsync<SearchDocumentResponseModel>(
+            var error = await Assert.ThrowsAsync<Exception>(() => client.GetListAsync<SearchDocumentResponseModel>(
                 new SearchRequest<SearchDocumentResponseModel>("no-such-index"), new PaginationRequest { CurrentPage = 1, PageSize = 2 }));
+            Assert.Contains("index_not_found_exception", error.Message);
         }
     }
 }
