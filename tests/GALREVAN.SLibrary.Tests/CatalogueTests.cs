@@ -38,6 +38,23 @@ namespace GALREVAN.SLibrary.Tests
         }
 
         [Fact]
+        public async Task A_copy_date_that_is_no_date_is_kept_as_written_and_a_copy_gets_no_keywords()
+        {
+            using var scope = TestHost.Provider.CreateScope();
+            var (appId, actor) = TestHost.NewApplication();
+            var undated = Catalogue.Copy(Catalogue.Record(), "DKCB-X");
+            undated.MetadataObj.Single(x => x.FieldName == "952d").FieldValues = "chưa rõ";
+
+            await scope.Get<INodeService>().SaveAsync(appId, undated, false, false, actor);
+
+            var document = (await scope.Get<ISearchService>().FilterSearchDocumentAsync(appId, new FileSearchQueryModel { Id = undated.Id })).Content.Single();
+            Assert.Equal(("chưa rõ", "chưa rõ"), (document.Metadata["952d"], undated.MetadataObj.GetMetaFieldValue("952d")));
+            var converted = await ActivatorUtilities.CreateInstance<Business.SearchServices.Converter.LibraryNodeSearchDocumentConverter>(scope.ServiceProvider).ConvertFromObject(undated);
+            Assert.Equal("chưa rõ", converted.Metadata["952d"]);
+            Assert.False(converted.AdditionProperties.ContainsKey("TuKhoa"));
+        }
+
+        [Fact]
         public async Task A_saved_record_is_found_with_its_catalogue_fields()
         {
             using var scope = TestHost.Provider.CreateScope();

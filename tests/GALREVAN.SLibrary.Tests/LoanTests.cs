@@ -106,6 +106,21 @@ namespace GALREVAN.SLibrary.Tests
         }
 
         [Fact]
+        public async Task A_borrow_date_that_is_no_date_is_kept_as_written()
+        {
+            using var scope = TestHost.Provider.CreateScope();
+            var (appId, actor) = TestHost.NewApplication();
+            var slip = Loans.Slip(appId, "PM-009", "TV-009", "chưa rõ", new DateTime(2026, 11, 15), "Kho A", OrderStatusEnum.New, ("DK-9", OrderStatusEnum.New));
+
+            await scope.Get<IOrderService>().SaveAsync(slip, actor);
+
+            var slipDocument = (await scope.Get<ILibraryBaseOrderSearchService>().FilterSearchDocumentAsync(appId, new LibraryBaseOrderQueryModel { ApplicationId = appId, Type = "borrow" })).Content.Single();
+            var itemDocument = (await scope.Get<ILibraryLineItemSearchService>().FilterSearchDocumentAsync(appId, new LibraryLineItemQueryModel { ApplicationId = appId, MetaDataQueries = Loans.Filter("Type", ("EQ", "borrow")) })).Content.Single();
+            Assert.Equal(("chưa rõ", "chưa rõ"), (slipDocument.Metadata["NgayMuon"], itemDocument.Metadata["NgayMuon"]));
+            Assert.Equal(("chưa rõ", "chưa rõ"), (slip.MetadataContentObjs.GetFieldValue("NgayMuon"), slip.OrderForms.Single().LineItems.Single().MetadataContentObjs.GetFieldValue("NgayMuon")));
+        }
+
+        [Fact]
         public async Task Many_items_are_indexed_in_one_call_and_deleted_again()
         {
             using var scope = TestHost.Provider.CreateScope();

@@ -98,7 +98,7 @@ namespace GALREVAN.SLibrary.Business.SearchServices.Converter
                 metadataTypeValue = string.Join(',', subjects);
             }
 
-            metadataTypeValue = $"{metadataTypeValue},{JoinFieldValues(entity, "653")}"; 
+            metadataTypeValue = string.Join(',', new[] { metadataTypeValue, JoinFieldValues(entity, "653") }.Where(x => !string.IsNullOrEmpty(x)));
 
             if (!string.IsNullOrEmpty(metadataTypeValue))
             {
@@ -292,7 +292,7 @@ namespace GALREVAN.SLibrary.Business.SearchServices.Converter
                     if (metadata.FieldName == "952d")
                     {
                         var ngayPhanLoai = LibraryMigrationHelper.GetDateTime(metadata.FieldValues);
-                        metadata.FieldValues = ngayPhanLoai.HasValue ? ngayPhanLoai?.ToString("o", CultureInfo.InvariantCulture) : null;
+                        metadata.FieldValues = ngayPhanLoai.HasValue ? ngayPhanLoai?.ToString("o", CultureInfo.InvariantCulture) : metadata.FieldValues;
                     }
                     TryAddProps(document.Metadata, metadata.FieldName, metadata.FieldValues);
                 }
@@ -308,7 +308,7 @@ namespace GALREVAN.SLibrary.Business.SearchServices.Converter
                     if (metadata.FieldName == "910d")
                     {
                         var ngayChinhSua = LibraryMigrationHelper.GetDateTime(metadata.FieldValues);
-                        metadata.FieldValues = ngayChinhSua.HasValue ? ngayChinhSua?.ToString("o", CultureInfo.InvariantCulture) : null;
+                        metadata.FieldValues = ngayChinhSua.HasValue ? ngayChinhSua?.ToString("o", CultureInfo.InvariantCulture) : metadata.FieldValues;
                     }
                     TryAddProps(document.Metadata, metadata.FieldName, metadata.FieldValues);
                 }

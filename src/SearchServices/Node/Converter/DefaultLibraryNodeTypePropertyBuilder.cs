@@ -265,7 +265,7 @@ namespace GALREVAN.SLibrary.Business.SearchServices.Node.Converter
                     if (metaField.FieldName == "952d")
                     {
                         var date = metaField.FieldValues.GetDateTime();
-                        metaField.FieldValues = date?.ToString("o", CultureInfo.InvariantCulture);
+                        metaField.FieldValues = date?.ToString("o", CultureInfo.InvariantCulture) ?? metaField.FieldValues;
                     }
                     this.TryAddProps(document.Metadata, metaField.FieldName, metaField.FieldValues);
                 }
@@ -279,7 +279,7 @@ namespace GALREVAN.SLibrary.Business.SearchServices.Node.Converter
                     if (metaField.FieldName == "910d")
                     {
                         var date = metaField.FieldValues.GetDateTime();
-                        metaField.FieldValues = date?.ToString("o", CultureInfo.InvariantCulture);
+                        metaField.FieldValues = date?.ToString("o", CultureInfo.InvariantCulture) ?? metaField.FieldValues;
                     }
                     this.TryAddProps(document.Metadata, metaField.FieldName, metaField.FieldValues);
                 }

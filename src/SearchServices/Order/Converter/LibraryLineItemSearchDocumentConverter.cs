@@ -128,7 +128,7 @@ namespace GALREVAN.SLibrary.Business.SearchServices.Order.Converter
                 {
                     if (metadataValue.FieldName == "NgayMuon" || metadataValue.FieldName == "NgayTra" || metadataValue.FieldName == "customTermEndDate" || metadataValue.FieldName == "952d" || metadataValue.FieldName == "910d")
                     {
-                        metadataValue.FieldValues = LibraryMigrationHelper.GetDateTime(metadataValue.FieldValues)?.ToString("o", CultureInfo.InvariantCulture);
+                        metadataValue.FieldValues = LibraryMigrationHelper.GetDateTime(metadataValue.FieldValues)?.ToString("o", CultureInfo.InvariantCulture) ?? metadataValue.FieldValues;
                     }
                     TryAddProps(document.Metadata, metadataValue.FieldName, metadataValue.FieldValues);
                 }

@@ -136,7 +136,7 @@ namespace GALREVAN.SLibrary.Business.SearchServices.Order.Converter
                 {
                     if (metadataValue.FieldName == "NgayMuon")
                     {
-                        metadataValue.FieldValues = LibraryMigrationHelper.GetDateTime(metadataValue.FieldValues)?.ToString("o", CultureInfo.InvariantCulture);
+                        metadataValue.FieldValues = LibraryMigrationHelper.GetDateTime(metadataValue.FieldValues)?.ToString("o", CultureInfo.InvariantCulture) ?? metadataValue.FieldValues;
                     }
                     TryAddProps(document.Metadata, metadataValue.FieldName, metadataValue.FieldValues);
                 }
