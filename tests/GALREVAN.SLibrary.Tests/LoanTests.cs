@@ -174,6 +174,8 @@ namespace GALREVAN.SLibrary.Tests
 
             Assert.Equal(" TV-001 Kho A", ActivatorUtilities.CreateInstance<KeywordLineItemConverter>(scope.ServiceProvider).Keywords(metadata));
             Assert.Equal(" TV-001 Kho A", ActivatorUtilities.CreateInstance<KeywordOrderConverter>(scope.ServiceProvider).Keywords(metadata));
+            Assert.Equal("", ActivatorUtilities.CreateInstance<KeywordLineItemConverter>(scope.ServiceProvider).Keywords(null));
+            Assert.Equal("", ActivatorUtilities.CreateInstance<KeywordOrderConverter>(scope.ServiceProvider).Keywords(null));
         }
 
         private class KeywordLineItemConverter : Business.SearchServices.Order.Converter.LibraryLineItemSearchDocumentConverter

@@ -185,7 +185,7 @@ namespace GALREVAN.SLibrary.Business.SearchServices.Order.Converter
             }
             catch
             {
-                return Utils.StripHTML(metadataObjectContent.ToString());
+                return Utils.StripHTML(metadataObjectContent?.ToString() ?? string.Empty);
             }
         }
 
